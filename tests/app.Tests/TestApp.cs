@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 
@@ -19,6 +20,25 @@ namespace app.Tests
             Environment.SetEnvironmentVariable("ASPNETCORE_TEST_CONTENTROOT_APP", Directory.GetCurrentDirectory());
             if (Directory.Exists(Upload))
                 Directory.Delete(Upload, true);
+            // The sample directory, with the tests' own members: a department of 150, and two members whose
+            // avatars are small pictures that the tests write.
+            var temp = Directory.CreateTempSubdirectory().FullName;
+            var company = JsonNode.Parse(File.ReadAllText("../stubs/dingtalk.json"));
+            company["departments"].AsArray().Add(new JsonObject { ["id"] = "7", ["name"] = "大部门", ["parentid"] = "1" });
+            for (int i = 0; i < 150; i++)
+                company["users"].AsArray().Add(User("member" + i, "7", ""));
+            foreach (var picture in new[] { "face.png", "face.jpg" })
+            {
+                File.WriteAllBytes(Path.Combine(temp, picture), new byte[] { 1, 2, 3 });
+                company["users"].AsArray().Add(User(picture.Replace('.', '-'), "6", new Uri(Path.Combine(temp, picture)).AbsoluteUri));
+            }
+            File.WriteAllText(Path.Combine(temp, "dingtalk.json"), company.ToJsonString());
+            Environment.SetEnvironmentVariable("DINGTALK_DIRECTORY", Path.Combine(temp, "dingtalk.json"));
+        }
+
+        static JsonObject User(string userid, string dept, string avatar)
+        {
+            return new JsonObject { ["userid"] = userid, ["name"] = userid.ToUpper(), ["avatar"] = avatar, ["department"] = new JsonArray(dept) };
         }
 
         /// <summary>settings: name, value, name, value, ...</summary>
