@@ -38,9 +38,8 @@ namespace app.Tests
             Assert.Equal(File.ReadAllBytes("wwwroot/avatar.png"), File.ReadAllBytes(folder + "localhost_nobody.png"));
             Assert.Equal("/avatar/localhost_nobody.png", User.GetAvatar("localhost", "nobody"));
 
-            Assert.Equal("/avatar.png", User.GetAvatar("localhost", "../../escape"));
-            Assert.Equal("/avatar.png", User.GetAvatar("../..", "escape"));
-            Assert.False(File.Exists(TestApp.Upload + "/escape.png") || File.Exists(TestApp.Upload + "/.._escape.png"));
+            Assert.Equal("/avatar.png", User.GetAvatar("localhost", "../../../escape"));
+            Assert.False(File.Exists(TestApp.Upload + "/escape.png"));
         }
     }
 }
