@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace app.Tests
@@ -26,8 +25,7 @@ namespace app.Tests
     {
         static HttpClient Client(WebApplicationFactory<Program> factory, string host = "localhost", string agent = "Mozilla/5.0 DingTalk/7.0")
         {
-            var client = factory.WithWebHostBuilder(b => b.ConfigureServices(s => s.AddControllers().AddApplicationPart(typeof(AuthTests).Assembly)))
-                .CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false, BaseAddress = new Uri("http://" + host + "/") });
+            var client = factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false, BaseAddress = new Uri("http://" + host + "/") });
             client.DefaultRequestHeaders.UserAgent.ParseAdd(agent);
             return client;
         }

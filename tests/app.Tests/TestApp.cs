@@ -3,12 +3,14 @@ using System.IO;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace app.Tests
 {
-    /// <summary>Starts the real Program, run from src/ as the README says, with its own upload folder.</summary>
+    /// <summary>Starts the real Program, run from src/ as the README says, with its own upload folder and the
+    /// tests' example page.</summary>
     static class TestApp
     {
         public const string Upload = "upload/tests";
@@ -46,6 +48,7 @@ namespace app.Tests
         {
             return new WebApplicationFactory<Program>().WithWebHostBuilder(builder =>
             {
+                builder.ConfigureServices(services => services.AddControllers().AddApplicationPart(typeof(TestApp).Assembly));
                 builder.UseSetting("UploadPath", Upload);
                 for (int i = 0; i < settings.Length; i += 2)
                     builder.UseSetting(settings[i], settings[i + 1]);
