@@ -13,7 +13,7 @@ namespace app.Business
 {
     public class User
     {
-        static Dictionary<string, dynamic> cacheUser = new Dictionary<string, dynamic>();
+        static ConcurrentDictionary<string, dynamic> cacheUser = new ConcurrentDictionary<string, dynamic>();
 
         public static string GetName(string wkey, string userid)
         {
@@ -59,7 +59,9 @@ namespace app.Business
                     // Code 60121 is treated as an unknown user: a fallback name is cached for 30
                     // minutes so repeated lookups skip the directory, and purely numeric ids map
                     // to an empty name.
-                    cacheUser.TryAdd(wkey + userid, new { name = (StringUtil.IsNumber(userid.Replace("-", "").Replace("_", "")) ? "" : StringUtil.GetTitleCase(userid)), expire = DateTime.Now.AddMinutes(30) });
+                    var fallback = new { name = (StringUtil.IsNumber(userid.Replace("-", "").Replace("_", "")) ? "" : StringUtil.GetTitleCase(userid)), expire = DateTime.Now.AddMinutes(30) };
+                    cacheUser.TryAdd(wkey + userid, fallback);
+                    return fallback.name;
                 }
             }
             if (!string.IsNullOrEmpty(wkey))
@@ -119,7 +121,7 @@ namespace app.Business
                         {
                             try
                             {
-                                WebClient client = new WebClient();
+                                using WebClient client = new WebClient();
                                 client.DownloadFile(dingResult.data.avatar, filename);
                                 return path;
                             }

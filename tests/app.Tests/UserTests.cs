@@ -13,9 +13,10 @@ namespace app.Tests
             factory.CreateClient();
             Assert.Equal("张三", User.GetName("localhost", "zhangsan"));
             Assert.Equal("", User.GetName("", "zhangsan"));
-            Assert.Equal("unknown-user-0123", User.GetName("localhost", "-unknown-user-0123456789"));
+            Assert.Equal("unknown-user-0123", User.GetName("127.0.0.1", "-unknown-user-0123456789"));
             Assert.Equal("-Unknown-User-0123456789", User.GetName("localhost", "-unknown-user-0123456789"));
-            Assert.Equal("12345678", User.GetName("localhost", "12345678"));
+            Assert.Equal("-Unknown-User-0123456789", User.GetName("localhost", "-unknown-user-0123456789"));
+            Assert.Equal("", User.GetName("localhost", "12345678"));
             Assert.Equal("", User.GetName("localhost", "12345678"));
         }
 
