@@ -42,7 +42,7 @@ namespace app.Controllers
                             success = true,
                             url = Wlniao.XServer.XStorage.ConvertUrlToFullUrl(target),
                             path = target[0] == '/' ? target : ("/" + target),
-                            name = formFile.Name,
+                            name = formFile.FileName,
                             size = formFile.Length.ToString(),
                             type = extension
                         });
