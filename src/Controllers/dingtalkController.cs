@@ -32,20 +32,20 @@ namespace app.Controllers
                 if (org.success)
                 {
                     var idlist = depts.SplitBy();
-                    var orgss = client.DepartmentList(org.data.id, true);
-                    var uuserlist = new List<object>();
+                    var orgs = client.DepartmentList(org.data.id, true);
+                    var userlist = new List<object>();
                     if (idlist.Contains(org.data.id))
                     {
-                        uuserlist = JoinUserChildren(client, org.data.id);
+                        userlist = JoinUserChildren(client, org.data.id);
                     }
-                    list = JoinDeptChildren(client, orgss.data, org.data.id, idlist);
+                    list = JoinDeptChildren(client, orgs.data, org.data.id, idlist);
                     if (method == "tree")
                     {
                         list = new List<object> { new { id = "1", name = org.data.name, children = list } };
                     }
                     else
                     {
-                        list.Insert(0, new { id = "1", name = org.data.name, children = uuserlist });
+                        list.Insert(0, new { id = "1", name = org.data.name, children = userlist });
                     }
                 }
             }
