@@ -7,7 +7,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net;
-using System.Net.Http;
 
 namespace app.Business
 {
@@ -117,20 +116,17 @@ namespace app.Business
                             filename = filename.Replace(".jpg", ".png");
                         }
 
-                        using (var _httpclient = new HttpClient())
+                        try
                         {
-                            try
-                            {
-                                using WebClient client = new WebClient();
-                                client.DownloadFile(dingResult.data.avatar, filename);
-                                return path;
-                            }
-                            catch (Exception ex)
-                            {
-                                // A failed download is logged and falls through to the default
-                                // picture.
-                                Loger.Error(ex.Message);
-                            }
+                            using WebClient client = new WebClient();
+                            client.DownloadFile(dingResult.data.avatar, filename);
+                            return path;
+                        }
+                        catch (Exception ex)
+                        {
+                            // A failed download is logged and falls through to the default
+                            // picture.
+                            Loger.Error(ex.Message);
                         }
                     }
                     else if (dingResult.code == "60121")
