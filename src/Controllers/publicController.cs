@@ -32,8 +32,8 @@ namespace app.Controllers
                 {
                     string month = DateTools.GetNow().ToString("yyyyMM");
                     string day = DateTools.GetNow().ToString("MMdd");
-                    string path = Wlniao.Text.StringUtil.CreateRndStrE(8);
-                    string target = month + "/" + day + "/" + path + extension;
+                    string fileName = Wlniao.Text.StringUtil.CreateRndStrE(8);
+                    string target = month + "/" + day + "/" + fileName + extension;
                     if (Wlniao.XServer.XStorage.Upload(target, formFile.OpenReadStream()))
                     {
                         return Json(new
