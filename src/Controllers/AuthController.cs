@@ -20,10 +20,10 @@ namespace app.Controllers
             string session = Encryptor.AesDecrypt(GetCookies("session"), "SESSION_KEY_PLACEHOLDER", "");
             if (!string.IsNullOrEmpty(session))
             {
-                var tmp = session.SplitBy(new string[] { "###" });
-                if (tmp.Length == 2 && Wlniao.Convert.ToLong(tmp[1]) > DateTools.GetUnix())
+                var parts = session.SplitBy(new string[] { "###" });
+                if (parts.Length == 2 && Wlniao.Convert.ToLong(parts[1]) > DateTools.GetUnix())
                 {
-                    _sid = tmp[0];
+                    _sid = parts[0];
                 }
             }
             if (string.IsNullOrEmpty(_sid) && _action != "login")
@@ -61,7 +61,6 @@ namespace app.Controllers
                     string corpId = app.Business.Context.GetDingCorpId(wkey.wkey);
                     string appkey = app.Business.Context.GetDingAppkey(wkey.wkey);
                     string secret = app.Business.Context.GetDingSecret(wkey.wkey);
-                    var client = new Wlniao.Dingtalk.ClientContact(appkey, secret);
                     if (string.IsNullOrEmpty(corpId))
                     {
                         filterContext.Result = ErrorMsg("钉钉企业CorpId未配置，请配置");
